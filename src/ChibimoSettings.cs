@@ -5,7 +5,7 @@ namespace ctlwincs {
     class ChibimoSettings {
         public enum LCDType { Unknown, LS027B4DH01 };
         public enum SourceDisplayArea { EntireDisplayArea, TopLeft, Specified };
-        public enum ColorQuantizerType { Binary, FloydSteinberg };
+        public enum ColorQuantizerType { Binary, FloydSteinberg, NoQuantization };
 
         // General settings
         public bool enabled;

@@ -1,0 +1,82 @@
+using System.Drawing;
+using System.IO.Ports;
+using ctlwincs;
+using Xunit;
+
+namespace ctlwincs.Tests
+{
+    public class QuantizerAndDeviceTests
+    {
+        // The quantizers mark dirty regions under the lock that OutputStart creates.
+        private static ChibimoDevice_LS027B4DH01 StoppedDevice()
+        {
+            var dev = new ChibimoDevice_LS027B4DH01(new SerialPort("/dev/null-chibimo"));
+            Assert.True(dev.OutputStart());
+            Assert.True(dev.OutputStop());
+            return dev;
+        }
+
+        [Fact]
+        public void BinaryQuantizerSplitsLightAndDarkByLuma()
+        {
+            var dev = StoppedDevice();
+            Color[] colors = { Color.White, Color.Black, Color.FromArgb(0, 255, 0), Color.FromArgb(255, 0, 0),
+                               Color.FromArgb(0, 0, 255), Color.FromArgb(149, 149, 149), Color.FromArgb(148, 148, 148) };
+            bool[] light = { true, false, true, false, false, true, false };
+            var bmp = new Bitmap(colors.Length, 1, System.Drawing.Imaging.PixelFormat.Format32bppRgb);
+            for (int i = 0; i < colors.Length; i++)
+                bmp.SetPixel(i, 0, colors[i]);
+
+            var q = new ColorQuantizer_Binary(dev);
+            q.UpdatePixelsAtRectangle(new Rectangle(3, 7, colors.Length, 1), bmp, new Point(0, 0));
+
+            Assert.Equal(219, dev.DataAtPixel(3, 7));
+            for (int i = 0; i < colors.Length; i++)
+                Assert.True(light[i] == (dev.DataAtPixel(3 + i, 7) >= 128), colors[i].ToString());
+        }
+
+        [Fact]
+        public void FloydSteinbergDithersFlatGreyIntoBothLevels()
+        {
+            var dev = StoppedDevice();
+            var bmp = new Bitmap(dev.Width, dev.Height, System.Drawing.Imaging.PixelFormat.Format32bppRgb);
+            using (var g = Graphics.FromImage(bmp))
+                g.Clear(Color.FromArgb(149, 149, 149));
+
+            var q = new ColorQuantizer_FloydSteinberg(dev);
+            q.UpdatePixelsAtRectangle(new Rectangle(0, 0, dev.Width, dev.Height), bmp, new Point(0, 0));
+            q.FlushUpdate();
+
+            int lightCount = 0;
+            for (int y = 0; y < dev.Height; y++)
+                for (int x = 0; x < dev.Width; x++)
+                {
+                    byte v = dev.DataAtPixel(x, y);
+                    Assert.True(v == 16 || v == 240, "level " + v);
+                    if (v == 240) lightCount++;
+                }
+            Assert.InRange(lightCount, dev.Width * dev.Height * 45 / 100, dev.Width * dev.Height * 55 / 100);
+        }
+
+        [Fact]
+        public void LS027B4DH01LineDataOfARectangle()
+        {
+            var dev = new ChibimoDevice_LS027B4DH01(new SerialPort("/dev/null-chibimo"));
+            dev.SetDataAtPixel(240, 0, 5);
+            dev.SetDataAtPixel(200, 9, 5);
+            dev.SetDataAtPixel(127, 10, 5);
+            dev.SetDataAtPixel(128, 399, 6);
+
+            var generate = typeof(ChibimoDevice_LS027B4DH01).GetMethod("_GenerateWireDataForRectangle",
+                System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+            var wire = (byte[])generate.Invoke(dev, new object[] { new Rectangle(40, 5, 8, 2) });
+
+            var expected = new byte[2 * 58];
+            expected[0] = 0x80; expected[1] = 0x80; expected[2] = 6;
+            expected[3] = 0x01; expected[4] = 0x02;
+            expected[58] = 0x80; expected[59] = 0x80; expected[60] = 7;
+            expected[58 + 3 + 49] = 0x80;
+            Assert.Equal(expected, wire);
+        }
+    }
+}
