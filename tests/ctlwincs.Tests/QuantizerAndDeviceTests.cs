@@ -78,5 +78,45 @@ namespace ctlwincs.Tests
             expected[58 + 3 + 49] = 0x80;
             Assert.Equal(expected, wire);
         }
+
+        [Fact]
+        public void ChangedLinesReachThePortAsLineData()
+        {
+            using (var pty = new Pty())
+            {
+                var port = new SerialPort(pty.SlavePath);
+                var dev = new ChibimoDevice_LS027B4DH01(port);
+                dev.SetBaudRate(1000000);
+                Assert.True(dev.OutputStart());
+                try
+                {
+                    // Line 10 (0x0A on the wire): light left half; line 11: light, dark, light, ... from the left.
+                    var bmp = new Bitmap(400, 2, System.Drawing.Imaging.PixelFormat.Format32bppRgb);
+                    for (int x = 0; x < 400; x++)
+                    {
+                        bmp.SetPixel(x, 0, x < 200 ? Color.White : Color.Black);
+                        bmp.SetPixel(x, 1, x % 2 == 0 ? Color.White : Color.Black);
+                    }
+                    var q = new ColorQuantizer_Binary(dev);
+                    q.UpdatePixelsAtRectangle(new Rectangle(0, 9, 400, 2), bmp, new Point(0, 0));
+                    q.FlushUpdate();
+
+                    var expected = new byte[2 * 58];
+                    expected[0] = 0x80; expected[1] = 0x80; expected[2] = 10;
+                    expected[58] = 0x80; expected[59] = 0x80; expected[60] = 11;
+                    for (int i = 0; i < 50; i++)
+                    {
+                        expected[3 + i] = (byte)(i < 25 ? 0xFF : 0x00);
+                        expected[61 + i] = 0x55;
+                    }
+                    Assert.Equal(expected, pty.Read(expected.Length, 3000));
+                    Assert.Equal(1000000, port.BaudRate);
+                }
+                finally
+                {
+                    dev.OutputStop();
+                }
+            }
+        }
     }
 }
