@@ -813,6 +813,7 @@ namespace ctlwincs
                 StreamReader sr = new StreamReader(ss);
                 version = sr.ReadLine();
                 website = sr.ReadLine();
+                wp.Close();
                 if (website.Length < 5
                     || !(website.StartsWith("http://", StringComparison.OrdinalIgnoreCase)
                          || website.StartsWith("https://", StringComparison.OrdinalIgnoreCase)))
