@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Linq;
 using System.Windows.Forms;
 using ctlwincs;
 using Xunit;
@@ -83,6 +84,103 @@ namespace ctlwincs.Tests
             {
                 Quit(form);
             }
+        }
+        const string UsbPort = "/dev/ttyUSB-test";
+
+        [Fact]
+        public void StartWithoutSettingsShowsThePanelSizedArea()
+        {
+            var form = Start(null, null);
+            try
+            {
+                Assert.Equal(new[] { "0", "0", "400", "240" }, new[] {
+                    Control<TextBox>(form, "textboxAreaX").Text, Control<TextBox>(form, "textboxAreaY").Text,
+                    Control<TextBox>(form, "textboxAreaW").Text, Control<TextBox>(form, "textboxAreaH").Text });
+            }
+            finally
+            {
+                Quit(form);
+            }
+        }
+
+        [Fact]
+        public void ChoosingAPortMirrorsToItWithTheChosenQuantizer()
+        {
+            using (var pty = new Pty())
+            {
+                pty.LinkAs(UsbPort);
+                var form = Start(Port, "LS027B4DH01:0:TopLeft:FloydSteinberg:0,0,400,240");
+                try
+                {
+                    var descriptors = Private.Get<SortedDictionary<string, ChibimoDescriptor>>(form, "_chibimoDic");
+                    Assert.True(Private.Get<bool>(descriptors[Port], "_isActive"));
+
+                    Control<ComboBox>(form, "comboboxSerialPort").SelectedItem = UsbPort;
+                    var cd = descriptors[UsbPort];
+                    Assert.False(Private.Get<bool>(descriptors[Port], "_isActive"));
+                    Assert.IsType<ChibimoDevice_LS027B4DH01>(cd.Device);
+                    Assert.IsType<ColorQuantizer_FloydSteinberg>(cd.ColorQuantizer);
+                    Assert.Equal(1000000, Private.Get<Dictionary<string, System.IO.Ports.SerialPort>>(form, "_comPortDic")[UsbPort].BaudRate);
+
+                    // The updater thread sends the whole panel first, line 1 to 240.
+                    var wire = pty.Read(240 * 58, 5000);
+                    Assert.Equal(240 * 58, wire.Length);
+                    for (int line = 0; line < 240; line++)
+                        Assert.Equal(new byte[] { 0x80, 0x80, (byte)(line + 1) }, new[] { wire[line * 58], wire[line * 58 + 1], wire[line * 58 + 2] });
+
+                    Control<CheckBox>(form, "checkboxOptionDither").Checked = false;
+                    Assert.IsType<ColorQuantizer_Binary>(cd.ColorQuantizer);
+                    Assert.Equal(ChibimoSettings.ColorQuantizerType.NoQuantization,
+                        Private.Get<SortedDictionary<string, ChibimoSettings>>(form, "_chibimoSettingsDic")[UsbPort].quantizerType);
+                }
+                finally
+                {
+                    Quit(form);
+                }
+            }
+        }
+
+        [Fact]
+        public void DeviceChangeRebuildsThePortList()
+        {
+            var form = Start(Port, "LS027B4DH01:0:TopLeft:Binary:0,0,400,240");
+            using (var pty = new Pty())
+            {
+                try
+                {
+                    var ports = Control<ComboBox>(form, "comboboxSerialPort");
+                    Assert.DoesNotContain(UsbPort, ports.Items.Cast<string>());
+                    pty.LinkAs(UsbPort);
+                    Private.Call(form, "WndProc", Message.Create(form.Handle, 0x0219, IntPtr.Zero, IntPtr.Zero));
+                    Assert.Contains(UsbPort, ports.Items.Cast<string>());
+                    Assert.Equal(Port, ports.SelectedItem);
+                }
+                finally
+                {
+                    Quit(form);
+                }
+            }
+        }
+
+        [Fact]
+        public void ClosingHidesToTheTrayAndExitSavesTheSettings()
+        {
+            var form = Start(Port, "LS027B4DH01:0:Specified:NoQuantization:10,20,200,120");
+            try
+            {
+                form.Close();
+                Assert.False(form.Visible);
+                Assert.False(form.IsDisposed);
+                Private.Call(form, "notifyIcon1_MouseDoubleClick", null, new MouseEventArgs(MouseButtons.Left, 2, 0, 0, 0));
+                Assert.True(form.Visible);
+                Control<TextBox>(form, "textboxAreaX").Text = "30";
+            }
+            finally
+            {
+                Quit(form);
+            }
+            Assert.Equal(Port, ctlwincs.Properties.Settings.Default["portName"]);
+            Assert.Equal("LS027B4DH01:0:Specified:NoQuantization:30,20,200,120", ctlwincs.Properties.Settings.Default["chibimoSetting"]);
         }
     }
 }

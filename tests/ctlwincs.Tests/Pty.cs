@@ -14,10 +14,13 @@ namespace ctlwincs.Tests
         [DllImport("libc")] static extern int open(string path, int flags);
         [DllImport("libc")] static extern IntPtr read(int fd, byte[] buf, IntPtr count);
         [DllImport("libc")] static extern int close(int fd);
+        [DllImport("libc")] static extern int symlink(string target, string path);
+        [DllImport("libc")] static extern int unlink(string path);
 
         const int O_RDWR = 2, O_NOCTTY = 0x100;
         private readonly int _master, _slave;
         public readonly string SlavePath;
+        private string _link;
 
         public Pty()
         {
@@ -27,6 +30,14 @@ namespace ctlwincs.Tests
             SlavePath = Marshal.PtrToStringAnsi(ptsname(_master));
             // Held open so that reading the master side waits rather than failing while the port is closed.
             _slave = open(SlavePath, O_RDWR | O_NOCTTY);
+        }
+
+        // Lists the pty among the serial ports, as a USB serial port would be.
+        public void LinkAs(string path)
+        {
+            _link = path;
+            unlink(path);
+            symlink(SlavePath, path);
         }
 
         // The first count bytes that arrive within the timeout.
@@ -54,6 +65,7 @@ namespace ctlwincs.Tests
 
         public void Dispose()
         {
+            if (_link != null) unlink(_link);
             close(_slave);
             close(_master);
         }
