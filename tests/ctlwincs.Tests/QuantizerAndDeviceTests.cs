@@ -10,7 +10,7 @@ namespace ctlwincs.Tests
         // The quantizers mark dirty regions under the lock that OutputStart creates.
         private static ChibimoDevice_LS027B4DH01 StoppedDevice()
         {
-            var dev = new ChibimoDevice_LS027B4DH01(new SerialPort("/dev/null-chibimo"));
+            var dev = new ChibimoDevice_LS027B4DH01(new SerialPort("/dev/null-panel"));
             Assert.True(dev.OutputStart());
             Assert.True(dev.OutputStop());
             return dev;
@@ -61,7 +61,7 @@ namespace ctlwincs.Tests
         [Fact]
         public void LS027B4DH01LineDataOfARectangle()
         {
-            var dev = new ChibimoDevice_LS027B4DH01(new SerialPort("/dev/null-chibimo"));
+            var dev = new ChibimoDevice_LS027B4DH01(new SerialPort("/dev/null-panel"));
             dev.SetDataAtPixel(240, 0, 5);
             dev.SetDataAtPixel(200, 9, 5);
             dev.SetDataAtPixel(127, 10, 5);
