@@ -4,12 +4,14 @@
 Usage: panel.py PORT PICTURE. Makes a pseudo-terminal, links PORT (a /dev/ttyUSB* name, so that the program lists
 it) to its slave side, decodes the line data that arrives (0x80 0x80, the 1-based line number, 50 bytes of 8 pixels
 with the leftmost in bit 0 and 1 for light, 5 padding bytes) and writes the panel's picture to PICTURE as a PBM
-after each batch. Stopped by SIGTERM or SIGINT, it removes PORT.
+after each batch, and also while line data keeps arriving, once half a second has passed since the last write.
+Stopped by SIGTERM or SIGINT, it removes PORT.
 """
 import os
 import select
 import signal
 import sys
+import time
 import tty
 
 WIDTH, HEIGHT = 400, 240
@@ -27,6 +29,14 @@ def main(port, picture):
     rows = [bytes([0xFF]) * (WIDTH // 8)] * HEIGHT
     pending = b""
     changed = False
+    written = 0.0
+
+    def write():
+        with open(picture + ".tmp", "wb") as f:
+            f.write(b"P4\n%d %d\n" % (WIDTH, HEIGHT) + b"".join(rows))
+        os.replace(picture + ".tmp", picture)
+        return time.monotonic(), False
+
     try:
         while True:
             if select.select([master], [], [], 0.05)[0]:
@@ -40,11 +50,10 @@ def main(port, picture):
                     rows[number - 1] = bytes(~int(f"{b:08b}"[::-1], 2) & 0xFF for b in data)
                     pending = pending[LINE:]
                     changed = True
+                if changed and time.monotonic() - written >= 0.5:
+                    written, changed = write()
             elif changed:
-                with open(picture + ".tmp", "wb") as f:
-                    f.write(b"P4\n%d %d\n" % (WIDTH, HEIGHT) + b"".join(rows))
-                os.replace(picture + ".tmp", picture)
-                changed = False
+                written, changed = write()
     except KeyboardInterrupt:
         pass
     finally:
