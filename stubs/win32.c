@@ -1,8 +1,9 @@
 /* Stand-in for the Windows user32/gdi32 display and pointer calls that ctlwincs makes, answered from the X server of
- * $DISPLAY. stubs/env maps user32.dll and gdi32.dll here under Mono; every other gdi32 name resolves to libgdiplus,
- * which this library links. */
+ * $DISPLAY: a display device for each active RandR monitor, or for the screen where X reports none. stubs/env maps
+ * user32.dll and gdi32.dll here under Mono; every other gdi32 name resolves to libgdiplus, which this library links. */
 #include <X11/Xlib.h>
 #include <X11/extensions/Xfixes.h>
+#include <X11/extensions/Xrandr.h>
 #include <dlfcn.h>
 #include <pthread.h>
 #include <stdint.h>
@@ -51,7 +52,7 @@ typedef struct {
 #define CURSOR_SHOWING 0x1
 #define PixelFormat32bppARGB 0x26200A
 
-static const char DEVICE_NAME[] = "\\\\.\\DISPLAY1";
+static const char DEVICE_PREFIX[] = "\\\\.\\DISPLAY";
 
 /* libgdiplus */
 int GdipCreateBitmapFromScan0(int width, int height, int stride, int format, void *scan0, void **bitmap);
@@ -77,21 +78,48 @@ static void to_wide(WCHAR *dst, int size, const char *src) {
     dst[i] = 0;
 }
 
-static int is_device_name(const WCHAR *name) {
-    int i;
-    for (i = 0; name && name[i] == (unsigned char)DEVICE_NAME[i]; i++)
-        if (!name[i])
-            return 1;
-    return 0;
+/* The 0-based index of a device name \\.\DISPLAYn; -1 for any other name. */
+static int device_index(const WCHAR *name) {
+    int i, n = 0;
+    for (i = 0; name && DEVICE_PREFIX[i]; i++)
+        if (name[i] != (unsigned char)DEVICE_PREFIX[i])
+            return -1;
+    for (; name && name[i] >= '0' && name[i] <= '9'; i++)
+        n = n * 10 + name[i] - '0';
+    return name && !name[i] && n > 0 ? n - 1 : -1;
+}
+
+/* The area and description of device index: the index-th active RandR monitor, or the screen where X reports no
+ * monitor. Called under lock with the display open. */
+static int device_area(int index, XRRMonitorInfo *area, char *desc, int size) {
+    int screen = DefaultScreen(dpy), count = 0, ok = 0;
+    XRRMonitorInfo *monitors = XRRGetMonitors(dpy, RootWindow(dpy, screen), True, &count);
+    if (index >= 0 && index < count) {
+        char *name = XGetAtomName(dpy, monitors[index].name);
+        *area = monitors[index];
+        snprintf(desc, size, "X11 monitor %s of %s", name ? name : "?", DisplayString(dpy));
+        XFree(name);
+        ok = 1;
+    } else if (index == 0 && count <= 0) {
+        area->x = area->y = 0;
+        area->width = DisplayWidth(dpy, screen);
+        area->height = DisplayHeight(dpy, screen);
+        snprintf(desc, size, "X11 screen %d of %s", screen, DisplayString(dpy));
+        ok = 1;
+    }
+    if (monitors)
+        XRRFreeMonitors(monitors);
+    return ok;
 }
 
 int EnumDisplayDevicesW(const WCHAR *device, uint32_t index, DISPLAY_DEVICEW *dd, uint32_t flags) {
-    char desc[128];
+    char name[32], desc[128];
+    XRRMonitorInfo area;
     int ok = 0;
     pthread_mutex_lock(&lock);
-    if (!device && index == 0 && display()) {
-        snprintf(desc, sizeof desc, "X11 screen %d of %s", DefaultScreen(dpy), DisplayString(dpy));
-        to_wide(dd->DeviceName, 32, DEVICE_NAME);
+    if (!device && display() && device_area(index, &area, desc, sizeof desc)) {
+        snprintf(name, sizeof name, "%s%u", DEVICE_PREFIX, index + 1);
+        to_wide(dd->DeviceName, 32, name);
         to_wide(dd->DeviceString, 128, desc);
         dd->StateFlags = DISPLAY_DEVICE_ATTACHED_TO_DESKTOP | DISPLAY_DEVICE_PRIMARY_DEVICE;
         ok = 1;
@@ -101,15 +129,17 @@ int EnumDisplayDevicesW(const WCHAR *device, uint32_t index, DISPLAY_DEVICEW *dd
 }
 
 int EnumDisplaySettingsW(const WCHAR *device, uint32_t mode, DEVMODEW *dm) {
+    char desc[128];
+    XRRMonitorInfo area;
     int ok = 0;
     pthread_mutex_lock(&lock);
-    if (mode == ENUM_CURRENT_SETTINGS && is_device_name(device) && display()) {
-        int screen = DefaultScreen(dpy);
+    if (mode == ENUM_CURRENT_SETTINGS && display() && device_area(device_index(device), &area, desc, sizeof desc)) {
         dm->dmFields = DM_BITSPERPEL | DM_PELSWIDTH | DM_PELSHEIGHT | DM_POSITION;
-        dm->dmPositionX = dm->dmPositionY = 0;
-        dm->dmBitsPerPel = DefaultDepth(dpy, screen);
-        dm->dmPelsWidth = DisplayWidth(dpy, screen);
-        dm->dmPelsHeight = DisplayHeight(dpy, screen);
+        dm->dmPositionX = area.x;
+        dm->dmPositionY = area.y;
+        dm->dmBitsPerPel = DefaultDepth(dpy, DefaultScreen(dpy));
+        dm->dmPelsWidth = area.width;
+        dm->dmPelsHeight = area.height;
         ok = 1;
     }
     pthread_mutex_unlock(&lock);

@@ -36,23 +36,34 @@ namespace ctlwincs.Tests
             return Private.Get<T>(form, name);
         }
 
-        [Fact]
-        public void DisplayListShowsTheXScreenAndRememberedIndexes()
+        // Splits the tests' 1024x768 X screen into a left and a right monitor, or gives back the single one.
+        internal static void SplitScreen(bool split)
         {
-            var form = Start(Port, "LS027B4DH01:2:TopLeft:Binary:0,0,400,240");
+            foreach (var args in split
+                ? new[] { "--setmonitor L 512/135x768/203+0+0 screen", "--setmonitor R 512/135x768/203+512+0 none" }
+                : new[] { "--delmonitor L", "--delmonitor R" })
+                System.Diagnostics.Process.Start("xrandr", args).WaitForExit();
+        }
+
+        [Fact]
+        public void DisplayListShowsTheXMonitorsAndRememberedIndexes()
+        {
+            SplitScreen(true);
+            var form = Start(Port, "LS027B4DH01:3:TopLeft:Binary:0,0,400,240");
             try
             {
                 var display = Control<ComboBox>(form, "comboboxDisplay");
-                Size size = Screen.PrimaryScreen.Bounds.Size;
-                Assert.Equal(3, display.Items.Count);
-                Assert.StartsWith(string.Format("1: {0}x{1}: ", size.Width, size.Height), (string)display.Items[0]);
-                Assert.Equal("2: ----", display.Items[1]);
+                Assert.Equal(4, display.Items.Count);
+                Assert.StartsWith("1: 512x768: X11 monitor L of ", (string)display.Items[0]);
+                Assert.StartsWith("2: 512x768: X11 monitor R of ", (string)display.Items[1]);
                 Assert.Equal("3: ----", display.Items[2]);
-                Assert.Equal(2, display.SelectedIndex);
+                Assert.Equal("4: ----", display.Items[3]);
+                Assert.Equal(3, display.SelectedIndex);
             }
             finally
             {
                 Quit(form);
+                SplitScreen(false);
             }
         }
 
@@ -65,7 +76,8 @@ namespace ctlwincs.Tests
                 var cd = Private.Get<SortedDictionary<string, ChibimoDescriptor>>(form, "_chibimoDic")[Port];
 
                 Control<RadioButton>(form, "radioAreaAll").Checked = true;
-                Assert.Equal(new Rectangle(Point.Empty, Screen.PrimaryScreen.Bounds.Size), cd.SourceDisplayRect);
+                // stubs/test's 1024x768 X screen: Mono's Screen may keep the size it saw while the screen was split.
+                Assert.Equal(new Rectangle(0, 0, 1024, 768), cd.SourceDisplayRect);
 
                 Control<RadioButton>(form, "radioAreaTopLeft").Checked = true;
                 Assert.Equal(new Rectangle(0, 0, 400, 240), cd.SourceDisplayRect);
