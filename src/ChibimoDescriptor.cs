@@ -61,6 +61,8 @@ namespace ctlwincs {
                     // Subtracting the hotspot puts the pointer's active point, not its top-left
                     // corner, at the cursor position.
                     gTarget.DrawImageUnscaled(cursorBMP, cursorPosition.X - xh - _sourceDisplayRect.Left, cursorPosition.Y - yh - _sourceDisplayRect.Top);
+                    // cursorBMP is CursorMediator's cached bitmap, so only the Graphics goes.
+                    gTarget.Dispose();
                 }
             }
         }
@@ -114,6 +116,7 @@ namespace ctlwincs {
                         0,
                         _currentBitmap.Width,
                         _currentBitmap.Height);
+                    g.Dispose();
                 }
                 catch (System.Exception ex) {
                     System.Console.WriteLine(ex.ToString());
@@ -243,6 +246,8 @@ namespace ctlwincs {
             // Set new device
             _device = dev;
 
+            if (_previousBitmap != null) _previousBitmap.Dispose();
+            if (_currentBitmap != null) _currentBitmap.Dispose();
             _previousBitmap = new System.Drawing.Bitmap(dev.Width, dev.Height, System.Drawing.Imaging.PixelFormat.Format32bppRgb);
             _currentBitmap = new System.Drawing.Bitmap(dev.Width, dev.Height, System.Drawing.Imaging.PixelFormat.Format32bppRgb);
 
@@ -253,6 +258,7 @@ namespace ctlwincs {
             _sourceDisplayRect = srcRect;
 
             // The resize buffer always matches the source rectangle's size.
+            if (_resizerBitmap != null) _resizerBitmap.Dispose();
             _resizerBitmap = new System.Drawing.Bitmap(srcRect.Width, srcRect.Height, System.Drawing.Imaging.PixelFormat.Format32bppRgb);
 
             _UpdateNeedsResize();

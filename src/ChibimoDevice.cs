@@ -91,6 +91,8 @@ namespace ctlwincs {
 
             // Kill it anyway...
             _outputThread.Abort();
+            _outputPort.Close();
+            _outputThreadIsRunning = false;
 
             return false;
         }
@@ -123,7 +125,8 @@ namespace ctlwincs {
                     // Pop the dirty region
                     System.Drawing.RectangleF[] dirtyRects = null;
                     lock (_outputThreadSyncObj) {
-                        dirtyRects = _dirtyRegion.GetRegionScans(new System.Drawing.Drawing2D.Matrix());
+                        using (var matrix = new System.Drawing.Drawing2D.Matrix())
+                            dirtyRects = _dirtyRegion.GetRegionScans(matrix);
                         _dirtyRegion.MakeEmpty();
                         _dirtyRegionHasData = false;
                         // Reset the dirty region flag, to ensure we don't update all content in case

@@ -23,14 +23,14 @@ namespace ctlwincs {
 
             for (int i = 0; i < rSrc.Height; i += 8) {
                 for (int j = 0; j < rSrc.Width; j += 16) {
-                    // Address byte is row offset plus block column. It assumes the rectangle
-                    // starts at a block boundary that the device decodes this way.
-                    wireData[bufIndex++] = (byte)(i + j/16);
+                    // Address byte is row offset plus block column, counted from the panel's
+                    // origin. It assumes the rectangle starts at a block boundary.
+                    wireData[bufIndex++] = (byte)(rSrc.Y + i + (rSrc.X + j)/16);
                     for (int k = 0; k < 16; k++) {
                         int xx = rSrc.X + j + k;
                         byte genData = 0;
                         for (int l = 0; l < 8; l++) {
-                            int yyy = rSrc.Y + i + (7-l);
+                            int yyy = rSrc.Y + i + l;
                             genData >>= 1;
                             // Each column byte packs 8 vertical pixels; dark pixels (below 128)
                             // set the bit, with the top pixel ending up in bit 0.

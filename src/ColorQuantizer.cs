@@ -17,8 +17,10 @@ namespace ctlwincs {
         
         public void UpdatePixelsAtRectangle(System.Drawing.Rectangle dstRect, System.Drawing.Bitmap srcbmp, System.Drawing.Point srcPoint) {
             // The rectangle is clipped to the device bounds; nothing outside is written or marked
-            // dirty.
+            // dirty. The source point moves by as much as the clipped corner.
+            var dstOrigin = dstRect.Location;
             dstRect.Intersect(System.Drawing.Rectangle.FromLTRB(0, 0, _chibimoDev.Width, _chibimoDev.Height));
+            srcPoint.Offset(dstRect.X - dstOrigin.X, dstRect.Y - dstOrigin.Y);
             if (!dstRect.IsEmpty) {
                 _DoUpdatePixelsAtRectangle(dstRect, srcbmp, srcPoint);
                 _chibimoDev.AddRectToDirtyRegion(dstRect);

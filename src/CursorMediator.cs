@@ -41,6 +41,12 @@ namespace ctlwincs {
         [System.Runtime.InteropServices.DllImport("user32.dll")]
         public static extern bool GetIconInfo(IntPtr hIcon, out ICONINFO piconinfo);
 
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        public static extern bool DestroyIcon(IntPtr hIcon);
+
+        [System.Runtime.InteropServices.DllImport("gdi32.dll")]
+        static extern bool DeleteObject(IntPtr hObject);
+
         [System.Runtime.InteropServices.DllImport("gdi32.dll", SetLastError = true)]
         static extern IntPtr SelectObject(
             [System.Runtime.InteropServices.In] IntPtr hdc,
@@ -76,13 +82,19 @@ namespace ctlwincs {
                 return null;
 
             ICONINFO iconInfo;
-            if (!GetIconInfo(iptrIcon, out iconInfo))
+            if (!GetIconInfo(iptrIcon, out iconInfo)) {
+                DestroyIcon(iptrIcon);
                 return null;
+            }
 
             x = iconInfo.xHotspot;
             y = iconInfo.yHotspot;
 
             using (var bmpMask = System.Drawing.Image.FromHbitmap(iconInfo.hbmMask)) {
+                // FromHbitmap made a copy, so both bitmaps that GetIconInfo created go now.
+                DeleteObject(iconInfo.hbmMask);
+                DeleteObject(iconInfo.hbmColor);
+
                 // A mask twice as tall as it is wide marks a monochrome cursor: AND mask on top,
                 // XOR mask below, with no colour bitmap.
                 if (bmpMask.Height == bmpMask.Width * 2) {
@@ -96,17 +108,19 @@ namespace ctlwincs {
                     using (var gMask = System.Drawing.Graphics.FromImage(bmpMono)) {
                         var hInputDC = gMask.GetHdc();
                         // Copies the lower half, then XORs in the upper half, combining both masks
-                        // into one image. The fixed 32x32 size assumes a 32-pixel cursor.
-                        DisplayDeviceMediator.BitBlt(hInputDC, 0, 0, 32, 32, hMemDC, 0, 32, DisplayDeviceMediator.TernaryRasterOperations.SRCCOPY);
-                        DisplayDeviceMediator.BitBlt(hInputDC, 0, 0, 32, 32, hMemDC, 0, 0, DisplayDeviceMediator.TernaryRasterOperations.SRCINVERT);
+                        // into one image as large as the cursor.
+                        DisplayDeviceMediator.BitBlt(hInputDC, 0, 0, bmpMask.Width, bmpMask.Width, hMemDC, 0, bmpMask.Width, DisplayDeviceMediator.TernaryRasterOperations.SRCCOPY);
+                        DisplayDeviceMediator.BitBlt(hInputDC, 0, 0, bmpMask.Width, bmpMask.Width, hMemDC, 0, 0, DisplayDeviceMediator.TernaryRasterOperations.SRCINVERT);
                         gMask.ReleaseHdc(hInputDC);
                     }
 
                     var hNewBmp = SelectObject(hMemDC, hOldBmp);
-                    DisplayDeviceMediator.DeleteDC(hNewBmp);
+                    DeleteObject(hNewBmp);
                     DisplayDeviceMediator.DeleteDC(hMemDC);
 
                     gDesktop.ReleaseHdc(hDesktop);
+                    gDesktop.Dispose();
+                    DestroyIcon(iptrIcon);
 
                     // White becomes transparent so only the dark pointer pixels land on the
                     // capture.
@@ -122,6 +136,7 @@ namespace ctlwincs {
             // Colour cursor: the icon converts straight to a bitmap with alpha.
             var cursor = System.Drawing.Icon.FromHandle(iptrIcon);
             var bmp = cursor.ToBitmap();
+            DestroyIcon(iptrIcon);
             _s_lastBitmap = bmp;
             _s_lastHCursor = pci.hCursor;
             _s_lastXHotspot = x;

@@ -148,13 +148,18 @@ namespace ctlwincs
                     try
                     {
                         DisplayDeviceMediator.DISPLAY_DEVICE dd = _devmed.DisplayDeviceAtIndex(i);
-                        // Monitors not attached to the desktop are listed only when a saved
-                        // setting could point at their index.
+                        // Monitors not attached to the desktop are listed with their size only
+                        // when a saved setting could point at their index; otherwise as "n: ----",
+                        // so that an item's position stays its device index.
                         if ((dd.StateFlags & DisplayDeviceMediator.DisplayDeviceStateFlags.AttachedToDesktop) != 0 || i < c_lastsetting)
                         {
                             DisplayDeviceMediator.DEVMODE dm = _devmed.QueryDisplaySettingsForDeviceAtIndex(i);
                             comboboxDisplay.Items.Add(string.Format("{0}: {2}x{3}: {1}",
                                 i + 1, dd.DeviceString, dm.dmPelsWidth, dm.dmPelsHeight));
+                        }
+                        else
+                        {
+                            comboboxDisplay.Items.Add(string.Format("{0}: ----", i + 1));
                         }
                     }
                     catch (InvalidOperationException)
@@ -255,7 +260,8 @@ namespace ctlwincs
             int w = 0;
             int h = 0;
 
-            g.FillRectangle(new SolidBrush(pTarget.BackColor), pTarget.Bounds);
+            using (SolidBrush brush = new SolidBrush(pTarget.BackColor))
+                g.FillRectangle(brush, pTarget.Bounds);
             // Nothing but the background is drawn until both monitor sizes are known to be
             // positive, which also avoids a division by zero.
             if (_curDispWidth > 0 && _curDispHeight > 0)
@@ -279,6 +285,7 @@ namespace ctlwincs
                     g.DrawImage(_screenBitmapCache, screenrect);
                 }
             }
+            g.Dispose();
         }
 
 
@@ -367,8 +374,10 @@ namespace ctlwincs
 
             cd.Deactivate();
             // Pausing after Deactivate keeps the updater thread from calling Process on this
-            // descriptor while its device, quantizer and source rectangle are swapped; the spin
-            // waits until the thread has seen the flag and reported itself paused.
+            // descriptor while its device, quantizer and source rectangle are swapped; the spins
+            // wait until the thread has left any earlier pause, then until it has seen the flag
+            // and reported itself paused again.
+            while (_updaterThreadIsPaused) Thread.Sleep(5);
             _updaterThreadShouldPause = true;
             while (!_updaterThreadIsPaused) Thread.Sleep(5);
 
@@ -475,15 +484,18 @@ namespace ctlwincs
                 comboboxDisplay.SelectedIndex = cms.sourceDisplayIndex;
             }
 
+            // The area is read first: each box's TextChanged stores all four boxes into the
+            // settings, while the others still show the previous port's values.
+            Rectangle rect = cms.sourceDisplayRect;
             checkboxOptionDither.Checked = (cms.quantizerType == ChibimoSettings.ColorQuantizerType.FloydSteinberg);
             radioAreaAll.Checked = (cms.sourceDisplayArea == ChibimoSettings.SourceDisplayArea.EntireDisplayArea);
             radioAreaSpecific.Checked = (cms.sourceDisplayArea == ChibimoSettings.SourceDisplayArea.Specified);
             radioAreaTopLeft.Checked = (cms.sourceDisplayArea == ChibimoSettings.SourceDisplayArea.TopLeft);
 
-            textboxAreaX.Text = cms.sourceDisplayRect.X.ToString();
-            textboxAreaY.Text = cms.sourceDisplayRect.Y.ToString();
-            textboxAreaW.Text = cms.sourceDisplayRect.Width.ToString();
-            textboxAreaH.Text = cms.sourceDisplayRect.Height.ToString();
+            textboxAreaX.Text = rect.X.ToString();
+            textboxAreaY.Text = rect.Y.ToString();
+            textboxAreaW.Text = rect.Width.ToString();
+            textboxAreaH.Text = rect.Height.ToString();
 
             string title = string.Format("ちびモ {0} 画面{1}", _currentSelectedPortName, (cms.sourceDisplayIndex + 1));
             toolStripMenuItemSetting.Text = title;

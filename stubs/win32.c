@@ -57,6 +57,8 @@ static const char DEVICE_PREFIX[] = "\\\\.\\DISPLAY";
 /* libgdiplus */
 int GdipCreateBitmapFromScan0(int width, int height, int stride, int format, void *scan0, void **bitmap);
 int GdipBitmapSetPixel(void *bitmap, int x, int y, uint32_t argb);
+int GdipCloneImage(void *image, void **clone);
+int GdipDisposeImage(void *image);
 
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 static Display *dpy;
@@ -199,19 +201,29 @@ void *CopyIcon(void *hIcon) {
     return bitmap;
 }
 
-/* A mask as large as the colour bitmap marks a colour cursor. */
+/* A mask as large as the colour bitmap marks a colour cursor. Both bitmaps are new, the caller's to delete. */
 int GetIconInfo(void *hIcon, ICONINFO *info) {
     XFixesCursorImage *image = cursor_image();
-    void *mask = NULL;
+    void *mask = NULL, *color = NULL;
     int ok;
     if (!image)
         return 0;
-    ok = GdipCreateBitmapFromScan0(image->width, image->height, 0, PixelFormat32bppARGB, NULL, &mask) == 0;
+    ok = GdipCreateBitmapFromScan0(image->width, image->height, 0, PixelFormat32bppARGB, NULL, &mask) == 0 &&
+         GdipCloneImage(hIcon, &color) == 0;
     info->fIcon = 0;
     info->xHotspot = image->xhot;
     info->yHotspot = image->yhot;
     info->hbmMask = mask;
-    info->hbmColor = hIcon;
+    info->hbmColor = color;
     XFree(image);
     return ok;
+}
+
+/* Icons and bitmaps here are libgdiplus bitmaps. */
+int DestroyIcon(void *hIcon) {
+    return GdipDisposeImage(hIcon) == 0;
+}
+
+int DeleteObject(void *hObject) {
+    return GdipDisposeImage(hObject) == 0;
 }

@@ -127,8 +127,15 @@ namespace ctlwincs.Tests
                     var descriptors = Private.Get<SortedDictionary<string, ChibimoDescriptor>>(form, "_chibimoDic");
                     Assert.True(Private.Get<bool>(descriptors[Port], "_isActive"));
 
+                    var settings = Private.Get<SortedDictionary<string, ChibimoSettings>>(form, "_chibimoSettingsDic");
+                    settings[UsbPort].sourceDisplayRect = new Rectangle(30, 40, 300, 180);
                     Control<ComboBox>(form, "comboboxSerialPort").SelectedItem = UsbPort;
                     var cd = descriptors[UsbPort];
+                    // The new port's own area is loaded into the boxes and kept.
+                    Assert.Equal(new[] { "30", "40", "300", "180" }, new[] {
+                        Control<TextBox>(form, "textboxAreaX").Text, Control<TextBox>(form, "textboxAreaY").Text,
+                        Control<TextBox>(form, "textboxAreaW").Text, Control<TextBox>(form, "textboxAreaH").Text });
+                    Assert.Equal(new Rectangle(30, 40, 300, 180), settings[UsbPort].sourceDisplayRect);
                     Assert.False(Private.Get<bool>(descriptors[Port], "_isActive"));
                     Assert.IsType<ChibimoDevice_LS027B4DH01>(cd.Device);
                     Assert.IsType<ColorQuantizer_FloydSteinberg>(cd.ColorQuantizer);
@@ -142,8 +149,7 @@ namespace ctlwincs.Tests
 
                     Control<CheckBox>(form, "checkboxOptionDither").Checked = false;
                     Assert.IsType<ColorQuantizer_Binary>(cd.ColorQuantizer);
-                    Assert.Equal(ChibimoSettings.ColorQuantizerType.NoQuantization,
-                        Private.Get<SortedDictionary<string, ChibimoSettings>>(form, "_chibimoSettingsDic")[UsbPort].quantizerType);
+                    Assert.Equal(ChibimoSettings.ColorQuantizerType.NoQuantization, settings[UsbPort].quantizerType);
                 }
                 finally
                 {

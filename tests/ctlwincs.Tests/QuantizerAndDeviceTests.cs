@@ -80,6 +80,25 @@ namespace ctlwincs.Tests
         }
 
         [Fact]
+        public void KS0108BlockDataOfARectangle()
+        {
+            var dev = new ChibimoDevice_KS0108(new SerialPort("/dev/null-panel"));
+            for (int y = 0; y < dev.Height; y++)
+                for (int x = 0; x < dev.Width; x++)
+                    dev.SetDataAtPixel(255, x, y);
+            dev.SetDataAtPixel(0, 32, 16);
+            dev.SetDataAtPixel(0, 47, 23);
+
+            // The block at column 2 of row 2 of the 8x8 blocks: address 2*8+2, its top row in bit 0 of each column byte.
+            var wire = (byte[])Private.Call(dev, "_GenerateWireDataForRectangle", new Rectangle(32, 16, 16, 8));
+            var expected = new byte[17 + 4];
+            expected[0] = 18;
+            expected[1] = 0x01; expected[16] = 0x80;
+            expected[17] = expected[18] = expected[19] = expected[20] = 0x80;
+            Assert.Equal(expected, wire);
+        }
+
+        [Fact]
         public void ChangedLinesReachThePortAsLineData()
         {
             using (var pty = new Pty())
@@ -111,6 +130,39 @@ namespace ctlwincs.Tests
                     }
                     Assert.Equal(expected, pty.Read(expected.Length, 3000));
                     Assert.Equal(1000000, port.BaudRate);
+                }
+                finally
+                {
+                    dev.OutputStop();
+                }
+            }
+        }
+
+        [Fact]
+        public void StoppingABlockedWriteClosesThePortAndAllowsANewStart()
+        {
+            using (var pty = new Pty())
+            {
+                var port = new SerialPort(pty.SlavePath);
+                var dev = new ChibimoDevice_LS027B4DH01(port);
+                var bmp = new Bitmap(400, 240, System.Drawing.Imaging.PixelFormat.Format32bppRgb);
+                var q = new ColorQuantizer_Binary(dev);
+                Assert.True(dev.OutputStart());
+                // Nothing reads the pty yet, so whole panels of line data fill it until a write blocks.
+                for (int i = 0; i < 10; i++)
+                {
+                    q.UpdatePixelsAtRectangle(new Rectangle(0, 0, 400, 240), bmp, new Point(0, 0));
+                    q.FlushUpdate();
+                    System.Threading.Thread.Sleep(100);
+                }
+                Assert.False(dev.OutputStop());
+                Assert.False(port.IsOpen);
+
+                // Reading lets the blocked write end, and the new start's thread sends the whole panel every 2 s.
+                Assert.True(dev.OutputStart());
+                try
+                {
+                    Assert.Equal(2 * 240 * 58, pty.Read(2 * 240 * 58, 6000).Length);
                 }
                 finally
                 {
