@@ -84,7 +84,7 @@ namespace ctlwincs
                 textboxAreaH.Text = cms.sourceDisplayRect.Height.ToString();
 
                 // The saved port is added even if it is not connected now, so the selection can be
-                // restored; UpdateListViewSerialPort rebuilds the list right after.
+                // restored; UpdateComboBoxSerialPort rebuilds the list right after.
                 comboboxSerialPort.Items.Add(_currentSelectedPortName);
                 _chibimoSettingsDic[_currentSelectedPortName] = cms;
                 _chibimoDic[_currentSelectedPortName] = new ChibimoDescriptor(_currentSelectedPortName);
@@ -102,7 +102,7 @@ namespace ctlwincs
 
             // カスタム初期化（起動開始）
             UpdateComboBoxDisplay();
-            UpdateListViewSerialPort();
+            UpdateComboBoxSerialPort();
             _UpdateFormItemsToPortSettings(_currentSelectedPortName);
             SystemEvents.DisplaySettingsChanged += new EventHandler(this.SystemEvents_DisplaySettingsChanged);
 
@@ -187,7 +187,7 @@ namespace ctlwincs
         /// LS027B4DH01, Floyd–Steinberg, top-left). Entries for ports that are gone are kept, so
         /// the combo box still lists them.
         /// </summary>
-        private void UpdateListViewSerialPort()
+        private void UpdateComboBoxSerialPort()
         {
             if (_activeSerialPortNames == null) return;
 
@@ -199,7 +199,7 @@ namespace ctlwincs
             {
                 _activeSerialPortNames.Add(n);
 
-                // _comPortDic, _chibiMoDic, _chibimoSettingsDicの更新
+                // _comPortDic, _chibimoDic, _chibimoSettingsDicの更新
                 if (!_chibimoDic.ContainsKey(n) || _chibimoDic[n] == null)
                 {
                     _chibimoDic[n] = new ChibimoDescriptor(n);
@@ -220,7 +220,7 @@ namespace ctlwincs
             }
 
             {
-                int updateselectionncombobox = -1;
+                int updateselectionincombobox = -1;
 
                 {
                     int i = 0;
@@ -232,13 +232,13 @@ namespace ctlwincs
                         comboboxSerialPort.Items.Add(n);
                         if (_currentSelectedPortName != null && n == _currentSelectedPortName)
                         {
-                            updateselectionncombobox = i;
+                            updateselectionincombobox = i;
                         }
                         i++;
                     }
 
-                    if (updateselectionncombobox >= 0)
-                        comboboxSerialPort.SelectedIndex = updateselectionncombobox;
+                    if (updateselectionincombobox >= 0)
+                        comboboxSerialPort.SelectedIndex = updateselectionincombobox;
                 }
 
             }
@@ -302,7 +302,7 @@ namespace ctlwincs
             {
                 if (_chibimoDic != null)
                 {
-                    int darwmore = 0;
+                    int drawmore = 0;
 
                     // The dictionaries are changed on the UI thread while this loop enumerates
                     // them, which makes the enumerator throw InvalidOperationException; the loop
@@ -318,7 +318,7 @@ namespace ctlwincs
                             {
                                 if (cd.Process())
                                 {
-                                    darwmore++;
+                                    drawmore++;
                                 }
                             }
                         }
@@ -332,7 +332,7 @@ namespace ctlwincs
                     // When some descriptor reported more work the thread only yields, to keep
                     // frames flowing; otherwise it sleeps 5 ms so an idle device does not spin a
                     // core.
-                    if (darwmore > 0)
+                    if (drawmore > 0)
                     {
                         System.Threading.Thread.Sleep(0);
                     }
@@ -659,7 +659,7 @@ namespace ctlwincs
             switch (m.Msg)
             {
                 case WM_DEVICECHANGE:
-                    UpdateListViewSerialPort();
+                    UpdateComboBoxSerialPort();
                     UpdateComboBoxDisplay();
                     break;
                 default:
@@ -670,7 +670,7 @@ namespace ctlwincs
 
         private void SystemEvents_DisplaySettingsChanged(object sender, EventArgs e)
         {
-            UpdateListViewSerialPort();
+            UpdateComboBoxSerialPort();
             UpdateComboBoxDisplay();
         }
 
