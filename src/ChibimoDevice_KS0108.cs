@@ -30,11 +30,11 @@ namespace ctlwincs {
                         int xx = rSrc.X + j + k;
                         byte genData = 0;
                         for (int l = 0; l < 8; l++) {
-                            int yyy = rSrc.Y + i + l;
+                            int yy = rSrc.Y + i + l;
                             genData >>= 1;
                             // Each column byte packs 8 vertical pixels; dark pixels (below 128)
                             // set the bit, with the top pixel ending up in bit 0.
-                            genData |= (byte)((DataAtPixel(xx, yyy) < 128) ? 0x80 : 0);
+                            genData |= (byte)((DataAtPixel(xx, yy) < 128) ? 0x80 : 0);
                         }
 
                         wireData[bufIndex++] = genData;

@@ -105,13 +105,13 @@ namespace ctlwincs {
                     var hMemDC = DisplayDeviceMediator.CreateCompatibleDC(hDesktop);
                     var hOldBmp = SelectObject(hMemDC, bmpMask.GetHbitmap());
 
-                    using (var gMask = System.Drawing.Graphics.FromImage(bmpMono)) {
-                        var hInputDC = gMask.GetHdc();
+                    using (var gMono = System.Drawing.Graphics.FromImage(bmpMono)) {
+                        var hMonoDC = gMono.GetHdc();
                         // Copies the lower half, then XORs in the upper half, combining both masks
                         // into one image as large as the cursor.
-                        DisplayDeviceMediator.BitBlt(hInputDC, 0, 0, bmpMask.Width, bmpMask.Width, hMemDC, 0, bmpMask.Width, DisplayDeviceMediator.TernaryRasterOperations.SRCCOPY);
-                        DisplayDeviceMediator.BitBlt(hInputDC, 0, 0, bmpMask.Width, bmpMask.Width, hMemDC, 0, 0, DisplayDeviceMediator.TernaryRasterOperations.SRCINVERT);
-                        gMask.ReleaseHdc(hInputDC);
+                        DisplayDeviceMediator.BitBlt(hMonoDC, 0, 0, bmpMask.Width, bmpMask.Width, hMemDC, 0, bmpMask.Width, DisplayDeviceMediator.TernaryRasterOperations.SRCCOPY);
+                        DisplayDeviceMediator.BitBlt(hMonoDC, 0, 0, bmpMask.Width, bmpMask.Width, hMemDC, 0, 0, DisplayDeviceMediator.TernaryRasterOperations.SRCINVERT);
+                        gMono.ReleaseHdc(hMonoDC);
                     }
 
                     var hNewBmp = SelectObject(hMemDC, hOldBmp);
