@@ -262,7 +262,7 @@ namespace ctlwincs {
         /// Adds a signed delta, clamped to 0..255.
         /// </summary>
         public void AddDataAtPixel(int dt, int x, int y) {
-            int origVal = (int)DataAtPixel(x, y);
+            int origVal = DataAtPixel(x, y);
             origVal += dt;
             if (origVal < 0) origVal = 0;
             if (origVal > 255) origVal = 255;

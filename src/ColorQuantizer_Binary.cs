@@ -26,20 +26,18 @@ namespace ctlwincs {
                 // Reads one full stride per row; only the first Width*4 bytes are used.
                 byte[] scanBuf = new byte[rSrcData.Stride];
                 for (int j = 0; j < srcRect.Height; j++) {
-                    int jj = j;
                     System.Runtime.InteropServices.Marshal.Copy(
-                        rSrcData.Scan0 + rSrcData.Stride * jj, 
+                        rSrcData.Scan0 + rSrcData.Stride * j, 
                         scanBuf, 
                         0, 
                         rSrcData.Stride);
 
                     for (int i = 0; i < srcRect.Width; i++) {
-                        int ii = i;
                         // Quantize to binary
                         int pixelBrightness = 0;
-                        pixelBrightness += scanBuf[ii * 4 + 2] * 66;
-                        pixelBrightness += scanBuf[ii * 4 + 1] * 129;
-                        pixelBrightness += scanBuf[ii * 4 + 0] * 25;
+                        pixelBrightness += scanBuf[i * 4 + 2] * 66;
+                        pixelBrightness += scanBuf[i * 4 + 1] * 129;
+                        pixelBrightness += scanBuf[i * 4 + 0] * 25;
 
                         // No threshold is applied - ChibimoDevice uses a
                         // value >= 128 (pseudocolor) as a white pixel

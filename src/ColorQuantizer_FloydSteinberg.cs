@@ -39,26 +39,24 @@ namespace ctlwincs {
             try {
                 byte[] scanBuf = new byte[rSrcData.Stride];
                 for (int j = 0; j < srcRect.Height; j++) {
-                    int jj = j;
                     System.Runtime.InteropServices.Marshal.Copy(
-                        rSrcData.Scan0 + rSrcData.Stride * jj, 
+                        rSrcData.Scan0 + rSrcData.Stride * j, 
                         scanBuf, 
                         0, 
                         rSrcData.Stride);
 
                     for (int i = 0; i < srcRect.Width; i++) {
-                        int ii = i;
                         // Quantize to FloydSteinberg
                         int pixelBrightness = 0;
-                        pixelBrightness += scanBuf[ii * 4 + 2] * 66;
-                        pixelBrightness += scanBuf[ii * 4 + 1] * 129;
-                        pixelBrightness += scanBuf[ii * 4 + 0] * 25;
+                        pixelBrightness += scanBuf[i * 4 + 2] * 66;
+                        pixelBrightness += scanBuf[i * 4 + 1] * 129;
+                        pixelBrightness += scanBuf[i * 4 + 0] * 25;
 
 
                         // center around zero
                         pixelBrightness -= 32768;
                         // stretch
-                        pixelBrightness = (int)((float)pixelBrightness * 1.25);
+                        pixelBrightness = (int)(pixelBrightness * 1.25);
                         // return
                         pixelBrightness += 32768;
 
@@ -104,21 +102,21 @@ namespace ctlwincs {
                     int newVal = ((origVal < 32768) ? 16 : 240) << 8;
                     int errorVal = origVal - newVal;
                     
-                    _ditheredBuffer[_width * j + i] = (int)newVal;
+                    _ditheredBuffer[_width * j + i] = newVal;
                     if (i < _width - 1) {
                         // Floyd-Steinberg weights 7, 3, 5 and 1 out of 16 spread the error to
                         // pixels not yet processed.
-                        _AddToDitheredBuffer(i + 1, j, (int)(errorVal * 7 / 16));
+                        _AddToDitheredBuffer(i + 1, j, errorVal * 7 / 16);
                     }
 
                     if (j < _height - 1) {
                         int tmpj = j + 1;
                         if (i > 0) {
-                            _AddToDitheredBuffer(i - 1, tmpj, (int)(errorVal * 3/ 16));
+                            _AddToDitheredBuffer(i - 1, tmpj, errorVal * 3/ 16);
                         }
-                        _AddToDitheredBuffer(i, tmpj, (int)(errorVal * 5/ 16));
+                        _AddToDitheredBuffer(i, tmpj, errorVal * 5/ 16);
                         if (i < _width - 1) {
-                            _AddToDitheredBuffer(i + 1, tmpj, (int)(errorVal * 1/ 16));
+                            _AddToDitheredBuffer(i + 1, tmpj, errorVal * 1/ 16);
                         }
                     }
                 }

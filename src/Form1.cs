@@ -508,19 +508,19 @@ namespace ctlwincs
         private Rectangle _SpecifiedDisplayRectFromFormText()
         {
             int sdrecx = 0;
-            try { sdrecx = Int32.Parse((string)textboxAreaX.Text); }
+            try { sdrecx = Int32.Parse(textboxAreaX.Text); }
             catch (Exception ex) { }
 
             int sdrecy = 0;
-            try { sdrecy = Int32.Parse((string)textboxAreaY.Text); }
+            try { sdrecy = Int32.Parse(textboxAreaY.Text); }
             catch (Exception ex) { }
 
             int sdrecw = 100;
-            try { sdrecw = Int32.Parse((string)textboxAreaW.Text); }
+            try { sdrecw = Int32.Parse(textboxAreaW.Text); }
             catch (Exception ex) { }
 
             int sdrech = 100;
-            try { sdrech = Int32.Parse((string)textboxAreaH.Text); }
+            try { sdrech = Int32.Parse(textboxAreaH.Text); }
             catch (Exception ex) { }
 
             if (sdrecx < 0) sdrecx = 0;
@@ -528,9 +528,7 @@ namespace ctlwincs
             if (sdrecw < 1) sdrecw = 1;
             if (sdrech < 1) sdrech = 1;
 
-            Rectangle showReqArea = new Rectangle(sdrecx, sdrecy, sdrecw, sdrech);
-
-            return showReqArea;
+            return new Rectangle(sdrecx, sdrecy, sdrecw, sdrech);
         }
 
         // EVENT ================================================================
