@@ -160,9 +160,8 @@ namespace ctlwincs {
 
             _frameCount++;
             var now = System.DateTime.Now.Ticks;
-            // 5000 ms times 10000 ticks per ms is 5 seconds; after that the whole bitmap is marked
-            // dirty, whatever changed.
-            if (_lastOverallRefreshTimestamp + 5000l * 10000l < now) {
+            // After 5000 ms the whole bitmap is marked dirty, whatever changed.
+            if (_lastOverallRefreshTimestamp + 5000l * System.TimeSpan.TicksPerMillisecond < now) {
                 // Device needs refresh
                 dirtyRectsList.Add(bitmapSizeRect);
                 _lastOverallRefreshTimestamp = now;
